@@ -1,0 +1,254 @@
+using HID;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
+
+namespace Exportation
+{
+    /// <summary>
+    /// Writes recordings as delimited text with a header row and one CRLF-terminated line per
+    /// frame.
+    /// </summary>
+    public class ExportToCSV
+    {
+        /// <summary>
+        /// Cette methode converti les données inscrites dans le fichier d'origine vers un fichier destination au format csv
+        /// </summary>
+        /// <param name="originFilePath">Le chemin vers le fichier d'origine</param>
+        /// <param name="destinationFile">Le nom du fichier de destination</param>
+        /// <param name="culture">La culture</param>
+        /// <returns>La message avec le résultat de la convertion</returns>
+        public static string ExportMerged(string originFilePath, string destinationFile, List<SetParam.GAIN_OFFSET> gOffsetP, List<string> serial, BackgroundWorker worker, CultureInfo culture, string delimeter)
+        {
+            uint numeroTicks = 0;
+            short ax = 0, ay = 0, az = 0;
+            float aX = 0;
+            float aY = 0;
+            float aZ = 0;
+            int percentInt = 0;
+            int oldPercentInt = 0;
+            byte direction = 0;
+
+            string message = string.Empty;
+            int numberOfDevices = serial.Count();
+
+
+            try
+            {
+                using (FileData fData = new FileData(originFilePath, destinationFile, false))
+                {
+                    // Write header
+                    fData.ouputStreamWriter.Write("ticks" + delimeter);
+
+                    for (int i = 0; i < numberOfDevices; i++)
+                    {
+                        if (numberOfDevices - 1 == i)
+                        {
+                            fData.ouputStreamWriter.Write("ax_" + serial[i] + delimeter);
+                            fData.ouputStreamWriter.Write("ay_" + serial[i] + delimeter);
+                            fData.ouputStreamWriter.Write("az_" + serial[i] + "\r\n");
+                        }
+                        else
+                        {
+                            fData.ouputStreamWriter.Write("ax_" + serial[i] + delimeter);
+                            fData.ouputStreamWriter.Write("ay_" + serial[i] + delimeter);
+                            fData.ouputStreamWriter.Write("az_" + serial[i] + delimeter);
+                        }
+                    }
+
+                    // Loop through every lines of the binary file
+                    while (fData.inputBinaryReader.BaseStream.Position < fData.inputBinaryReader.BaseStream.Length)
+                    {
+                        if (worker.CancellationPending)
+                        {
+                            break;
+                        }
+
+                        for (int i = 0; i < numberOfDevices; i++)
+                        {
+                            if (i == 0)
+                            {
+                                // Read data directly from buffer, 4 bytes + 1 byte + 6 bytes = 11 bytes
+                                numeroTicks = fData.inputBinaryReader.ReadUInt32();
+                                direction = fData.inputBinaryReader.ReadByte();
+                                ax = fData.inputBinaryReader.ReadInt16();
+                                ay = fData.inputBinaryReader.ReadInt16();
+                                az = fData.inputBinaryReader.ReadInt16();
+
+                                // Any direction other than 0 or 1 reuses the last computed values,
+                                // including another device's values from the same frame.
+                                if (direction == 0)
+                                {
+                                    aX = (ax + gOffsetP[i].ax_offset) * gOffsetP[i].ax_gain;
+                                    aY = (ay + gOffsetP[i].ay_offset) * gOffsetP[i].ay_gain;
+                                    aZ = (az + gOffsetP[i].az_offset) * gOffsetP[i].az_gain;
+                                }
+                                else if (direction == 1)
+                                {
+                                    aX = 0;
+                                    aY = 0;
+                                    aZ = 0;
+                                }
+
+
+                                fData.ouputStreamWriter.Write(numeroTicks.ToString(culture) + delimeter);
+                                fData.ouputStreamWriter.Write(aX.ToString("R", culture) + delimeter);
+                                fData.ouputStreamWriter.Write(aY.ToString("R", culture) + delimeter);
+
+                                // With one device the first block ends the line, keeping the
+                                // column count equal to the header.
+                                if (numberOfDevices == 1)
+                                {
+                                    fData.ouputStreamWriter.Write(aZ.ToString("R", culture) + "\r\n");
+                                }
+                                else
+                                {
+                                    fData.ouputStreamWriter.Write(aZ.ToString("R", culture) + delimeter);
+
+                                }
+                            }
+                            else
+                            {
+                                direction = fData.inputBinaryReader.ReadByte();
+                                ax = fData.inputBinaryReader.ReadInt16();
+                                ay = fData.inputBinaryReader.ReadInt16();
+                                az = fData.inputBinaryReader.ReadInt16();
+
+                                if (direction == 0)
+                                {
+                                    aX = (ax + gOffsetP[i].ax_offset) * gOffsetP[i].ax_gain;
+                                    aY = (ay + gOffsetP[i].ay_offset) * gOffsetP[i].ay_gain;
+                                    aZ = (az + gOffsetP[i].az_offset) * gOffsetP[i].az_gain;
+                                }
+                                else if (direction == 1)
+                                {
+                                    aX = 0;
+                                    aY = 0;
+                                    aZ = 0;
+                                }
+
+                                fData.ouputStreamWriter.Write(aX.ToString("R", culture) + delimeter);
+                                fData.ouputStreamWriter.Write(aY.ToString("R", culture) + delimeter);
+
+                                // The last device ends the row with CRLF, and earlier devices end
+                                // with the delimiter.
+                                if (numberOfDevices - 1 == i)
+                                {
+                                    fData.ouputStreamWriter.Write(aZ.ToString("R", culture) + "\r\n");
+                                }
+                                else
+                                {
+                                    fData.ouputStreamWriter.Write(aZ.ToString("R", culture) + delimeter);
+
+                                }
+                            }
+                        }
+
+                        double position = fData.inputBinaryReader.BaseStream.Position;
+                        position /= fData.inputBinaryReader.BaseStream.Length;
+                        position *= 100;
+                        percentInt = (int)position;
+                        if (percentInt > oldPercentInt)
+                        {
+                            // Percentage storage: if an event is raised when the new percentage is equal to the old one, 
+                            // it would be useless because RunWorkerCompleted would be called
+                            worker.ReportProgress(percentInt);
+                            oldPercentInt = percentInt;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                message += ex.Message;
+                return message;
+            }
+            return message;
+        }
+
+        /// <summary>
+        /// Cette methode converti les données inscrites dans le fichier d'origine vers un fichier destination au format csv
+        /// </summary>
+        /// <param name="originFilePath">Le chemin vers le fichier d'origine</param>
+        /// <param name="destinationFile">Le nom du fichier de destination</param>
+        /// <param name="culture">La culture</param>
+        /// <returns>La message avec le résultat de la convertion</returns>
+        public static string Export(string originFilePath, string destinationFile, HIDCom hidDevice, BackgroundWorker worker, CultureInfo culture)
+        {
+            uint numeroTicks;
+            short ax, ay, az;
+            float aX, aY, aZ;
+            int percentInt = 0;
+            int oldPercentInt = 0;
+            string message = string.Empty;
+
+            try
+            {
+                DEVICE_DATA deviceData;
+                if (hidDevice.Measure_Data.sensitivity == 2)
+                {
+                    deviceData = hidDevice.Device_Data_2g;
+                }
+                else
+                {
+                    deviceData = hidDevice.Device_Data_6g;
+                }
+
+                using (FileData fData = new FileData(originFilePath, destinationFile, deviceData, false))
+                {
+                    // Write header
+                    fData.ouputStreamWriter.Write("ticks;ax;ay;az\r\n");
+
+                    // Loop through every lines of the binary file
+                    while (fData.inputBinaryReader.BaseStream.Position < fData.inputBinaryReader.BaseStream.Length)
+                    {
+                        if (worker.CancellationPending)
+                        {
+                            break;
+                        }
+
+                        // Read data directly from buffer, 4 bytes + 6 bytes = 10 bytes
+                        numeroTicks = fData.inputBinaryReader.ReadUInt32();
+                        ax = fData.inputBinaryReader.ReadInt16();
+                        ay = fData.inputBinaryReader.ReadInt16();
+                        az = fData.inputBinaryReader.ReadInt16();
+
+                        double position = fData.inputBinaryReader.BaseStream.Position;
+                        position /= fData.inputBinaryReader.BaseStream.Length;
+                        position *= 100;
+
+
+                        aX = (ax + fData.deviceData.ax_offset) * fData.deviceData.ax_gain;
+                        aY = (ay + fData.deviceData.ay_offset) * fData.deviceData.ay_gain;
+                        aZ = (az + fData.deviceData.az_offset) * fData.deviceData.az_gain;
+
+
+                        // With a culture that uses a comma as decimal separator, the semicolon
+                        // still keeps columns apart.
+                        fData.ouputStreamWriter.Write(numeroTicks.ToString(culture) + @";");
+                        fData.ouputStreamWriter.Write(aX.ToString("R", culture) + @";");
+                        fData.ouputStreamWriter.Write(aY.ToString("R", culture) + @";");
+                        fData.ouputStreamWriter.Write(aZ.ToString("R", culture) + "\r\n");
+
+                        percentInt = (int)position;
+                        if (percentInt > oldPercentInt)
+                        {
+                            // Percentage storage: if an event is raised when the new percentage is equal to the old one, 
+                            // it would be useless because RunWorkerCompleted would be called
+                            worker.ReportProgress(percentInt);
+                            oldPercentInt = percentInt;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                message += ex.Message;
+                return message;
+            }
+            return message;
+        }
+    }
+}
