@@ -124,10 +124,8 @@ namespace Exportation
                         }
                     }
                 }
-                // The layout text is written only after the binary file completes. OpenOrCreate
-                // does not truncate, so a shorter text can leave trailing bytes from an older
-                // file.
-                var fileStreamMetaData = new FileStream(ouputMetaData, FileMode.OpenOrCreate, FileAccess.Write);
+                // The layout text is written only after the binary file completes.
+                var fileStreamMetaData = new FileStream(ouputMetaData, FileMode.Create, FileAccess.Write);
                 StreamWriter ouputMetaDataStreamWriter = new StreamWriter(fileStreamMetaData);
                 //Write __Data.txt meta-data file
 

@@ -39,7 +39,7 @@ namespace Exportation
 
             try
             {
-                using (FileData fData = new FileData(originFilePath, destinationFile))
+                using (FileData fData = new FileData(originFilePath, destinationFile, null))
                 {
                     if (File.Exists(fData.outputFilePath))
                     {
@@ -246,7 +246,7 @@ namespace Exportation
                     deviceData = hidDevice.Device_Data_6g;
                 }
 
-                using (FileData fData = new FileData(originFilePath, destinationFile, deviceData))
+                using (FileData fData = new FileData(originFilePath, destinationFile, deviceData, null))
                 {
                     if (File.Exists(fData.outputFilePath))
                     {

@@ -35,9 +35,9 @@ namespace Exportation
         [Description("LabView (Not Implemented)")]
         LabView,
 
-        [Description("Wav file)")]
+        [Description("Wav file")]
         Wav,
-        [Description("Merged Binary)")]
+        [Description("Merged Binary")]
         Mbinary
     }
 }

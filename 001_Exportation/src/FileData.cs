@@ -35,9 +35,7 @@ namespace Exportation
             inputStreamReader = new StreamReader(fileStreamIn);
 
             if (writeInBinary != null) {
-                // OpenOrCreate does not truncate, so an existing longer file keeps its trailing
-                // bytes after the new data.
-                var fileStreamOut = new FileStream(pOutFileName, FileMode.OpenOrCreate, FileAccess.Write);
+                var fileStreamOut = new FileStream(pOutFileName, FileMode.Create, FileAccess.Write);
 
                 if (writeInBinary == true) {
                     outputBinaryWrite = new BinaryWriter(fileStreamOut);
@@ -55,7 +53,7 @@ namespace Exportation
             inputStreamReader = new StreamReader(fileStreamIn);
 
             if (writeInBinary != null) {
-                var fileStreamOut = new FileStream(pOutFileName, FileMode.OpenOrCreate, FileAccess.Write);
+                var fileStreamOut = new FileStream(pOutFileName, FileMode.Create, FileAccess.Write);
 
 
                 if (writeInBinary == true) {

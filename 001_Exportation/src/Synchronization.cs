@@ -279,8 +279,7 @@ namespace Exportation
         }
 
         /// <summary>
-        /// Returns the largest number of records that precede maxValue in any file. The counter is
-        /// never reset between files, so the count carries over from one file to the next.
+        /// Returns the largest number of records that precede maxValue in any file.
         /// </summary>
         public static uint GetMaxOffset(List<string> fileNamePath, uint maxValue, BackgroundWorker worker)
         {
@@ -290,6 +289,7 @@ namespace Exportation
 
             for (int i = 0; i < fileNamePath.Count; i++)
             {
+                counter = 0;
                 using (FileData _newClass = new FileData(fileNamePath[i]))
                 {
                     while (_newClass.inputBinaryReader.BaseStream.Position < _newClass.inputBinaryReader.BaseStream.Length)
