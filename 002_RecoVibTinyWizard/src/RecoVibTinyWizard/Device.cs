@@ -554,6 +554,7 @@ namespace RecoVibTinyWizard
                 SetHidMsg((byte)Bsl.CMD.RX_DATA_BLOCK_FAST, Cmd);
                 Com.Write(outHidReport);
                 count++;
+                pgBar.Value = count;
             }          
         }
 
