@@ -26,7 +26,8 @@ namespace HID
         readonly Dictionary<byte, (byte type, byte[] value)> parameters = new Dictionary<byte, (byte, byte[])>();
         readonly Dictionary<int, byte> programMemory = new Dictionary<int, byte>();
         readonly Stopwatch sinceMade = Stopwatch.StartNew();
-        byte[] password = Enumerable.Repeat((byte)0xFF, 32).ToArray();
+        // Nothing sets another password, so it stays the one a mass erase leaves (Bsl.INIT_PWD).
+        readonly byte[] password = Enumerable.Repeat((byte)0xFF, 32).ToArray();
         bool passwordAccepted;
         bool bootLoader;
         byte[] reply = new byte[64];
@@ -41,7 +42,6 @@ namespace HID
                 {
                     case MASS_ERASE:
                         programMemory.Clear();
-                        password = Enumerable.Repeat((byte)0xFF, 32).ToArray();
                         passwordAccepted = false;
                         payload.Add(0);
                         break;
