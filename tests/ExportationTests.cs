@@ -123,10 +123,12 @@ namespace Tests
             Assert.Equal("", ExportToMAT5UsingNoDLL.Export(One("nodll.in"), Files.Path("nodll.mat"), Files.Sensor(), Files.Worker()));
             var bytes = File.ReadAllBytes(Files.Path("nodll.mat"));
             Assert.Equal(128 + 2 * 4 * 8, bytes.Length);
-            Assert.Equal(new byte[] { 1, 0, (byte)'M', (byte)'I' }, bytes[124..128]);
-            Assert.Equal(new byte[] { 0, 8, 0, 6 }, bytes[128..132]);
+            // Version 0x0100 and "MI" read little-endian, as the data are written.
+            Assert.Equal(new byte[] { 0, 1, (byte)'I', (byte)'M' }, bytes[124..128]);
+            // Small data elements: type (6 uint32, 7 single) then 4 bytes, in little-endian tags.
+            Assert.Equal(new byte[] { 6, 0, 4, 0 }, bytes[128..132]);
             Assert.Equal(1000u, BitConverter.ToUInt32(bytes, 132));
-            Assert.Equal(new byte[] { 0, 8, 0, 7 }, bytes[136..140]);
+            Assert.Equal(new byte[] { 7, 0, 4, 0 }, bytes[136..140]);
             Assert.Equal(-4f, BitConverter.ToSingle(bytes, 148));
             Assert.Equal(1010u, BitConverter.ToUInt32(bytes, 164));
             Assert.Equal(0f, BitConverter.ToSingle(bytes, 188));
@@ -169,24 +171,25 @@ namespace Tests
         public void RecordingsAreAlignedOnTheLatestStartAndMerged()
         {
             var files = new List<string>();
-            foreach (var (name, start) in new[] { ("a", 100), ("b", 102), ("c", 105) })
-                files.Add(Files.Recording("align_" + name, Enumerable.Range(0, 20).SelectMany(k => new[] { start + k, k, -k, start }).ToArray()));
+            foreach (var (name, start, count) in new[] { ("a", 100, 20), ("b", 102, 20), ("c", 105, 18) })
+                files.Add(Files.Recording("align_" + name, Enumerable.Range(0, count).SelectMany(k => new[] { start + k, k, -k, start }).ToArray()));
             var worker = Files.Worker();
             var aligned = files.Select(f => f + ".aligned").ToList();
 
             Assert.Equal(105u, Synchronization.GetTheMaxCounter(files, worker));
             Assert.Equal(5u, Synchronization.GetMaxOffset(files, 105, worker));
             Synchronization.TruncateFile(files, 5, aligned, Files.Sensor(), 105, 0, worker);
-            Assert.Equal(150, new FileInfo(aligned[0]).Length);
-            Assert.Equal(150, new FileInfo(aligned[2]).Length);
+            // Each file is cut at its tail by the records it started earlier than the latest one
+            // (a: none, b: 2, c: 5), so a and b keep 15 records and the shorter c 13.
+            Assert.Equal(new long[] { 150, 150, 130 }, aligned.Select(f => new FileInfo(f).Length));
 
-            Synchronization.BinariesMergingData(aligned, new List<uint> { 20, 20, 20 }, Files.Path("align.merged"), Gains, worker);
+            Synchronization.BinariesMergingData(aligned, new List<uint> { 20, 20, 18 }, Files.Path("align.merged"), Gains, worker);
             var merged = File.ReadAllBytes(Files.Path("align.merged"));
             Assert.Equal(15 * 25, merged.Length);
             // Record 0: sequence 0, then flag and x, y, z of each sensor, all at tick 105.
             Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 5, 0, 251, 255, 100, 0, 0, 3, 0, 253, 255, 102, 0, 0, 0, 0, 0, 0, 105, 0 }, merged[0..25]);
-            // Sensor b ran out after 12 records: padding from record 12 on.
-            Assert.Equal(new byte[] { 12, 0, 0, 0, 0, 17, 0, 239, 255, 100, 0, 1, 0, 0, 0, 0, 0, 0 }, merged[300..318]);
+            // Sensor c ran out after 13 records: padding from record 13 on, while b still holds data.
+            Assert.Equal(new byte[] { 13, 0, 0, 0, 0, 18, 0, 238, 255, 100, 0, 0, 16, 0, 240, 255, 102, 0, 1, 0, 0, 0, 0, 0, 0 }, merged[325..350]);
         }
 
         [Fact]

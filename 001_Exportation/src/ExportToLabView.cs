@@ -121,7 +121,7 @@ namespace Exportation
 
                                     // Direction 0 gives calibrated values, for example (100 + -20)
                                     // * 0.5 = 40. Direction 1 gives zeros. Any other value keeps
-                                    // the previous sample's values.
+                                    // the device's previous sample's values, zeros in the first frame.
                                     if (direction == 0)
                                     {
                                         // The offset is added before the gain is applied, so the
@@ -135,6 +135,12 @@ namespace Exportation
                                         aX = 0;
                                         aY = 0;
                                         aZ = 0;
+                                    }
+                                    else
+                                    {
+                                        aX = numberOfTime > 0 ? channelx[i][numberOfTime - 1] : 0;
+                                        aY = numberOfTime > 0 ? channely[i][numberOfTime - 1] : 0;
+                                        aZ = numberOfTime > 0 ? channelz[i][numberOfTime - 1] : 0;
                                     }
 
                                     ticks.Add(numeroTicks);
@@ -160,6 +166,12 @@ namespace Exportation
                                         aX = 0;
                                         aY = 0;
                                         aZ = 0;
+                                    }
+                                    else
+                                    {
+                                        aX = numberOfTime > 0 ? channelx[i][numberOfTime - 1] : 0;
+                                        aY = numberOfTime > 0 ? channely[i][numberOfTime - 1] : 0;
+                                        aZ = numberOfTime > 0 ? channelz[i][numberOfTime - 1] : 0;
                                     }
 
                                     channelx[i][numberOfTime] = aX;

@@ -117,11 +117,11 @@ namespace Exportation
                 }
             }
 
-            // Version and endian indicator
-            header[124] = 0x01;
-            header[125] = 0x00;
-            header[126] = Convert.ToByte('M');
-            header[127] = Convert.ToByte('I');
+            // Version 0x0100 and endian indicator "MI", both written little-endian like the data
+            header[124] = 0x00;
+            header[125] = 0x01;
+            header[126] = Convert.ToByte('I');
+            header[127] = Convert.ToByte('M');
 
             return header;
         }
@@ -136,11 +136,11 @@ namespace Exportation
         {
             Byte[] byteArray = new Byte[8];
 
-            // Put matlab Size past name
-            byteArray[1] = Convert.ToByte(8);
+            // Small data element tag, little-endian: the type in bytes 0-1, the 4 data bytes in 2-3
+            byteArray[2] = Convert.ToByte(4);
 
             // Which type of data ? 6 = uint, 7 = float 4 bytes
-            byteArray[3] = Convert.ToByte(type);
+            byteArray[0] = Convert.ToByte(type);
 
             // convert it in array of bytes
             byte[] convertedElement;

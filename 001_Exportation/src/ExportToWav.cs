@@ -90,7 +90,7 @@ namespace Exportation
 
                                 // Flag 0 marks a real sample and flag 1 marks padding written
                                 // after that sensor's file ended. Any other flag value keeps the
-                                // previous sample's values.
+                                // sensor's previous sample's values, zeros in the first record.
                                 if (flag == 0)
                                 {
                                     // Calibration adds the offset to the raw count and then
@@ -105,6 +105,12 @@ namespace Exportation
                                     ax = 0;
                                     ay = 0;
                                     az = 0;
+                                }
+                                else
+                                {
+                                    ax = line > 0 ? sensorValueForAll_X[sensor][line - 1] : 0;
+                                    ay = line > 0 ? sensorValueForAll_Y[sensor][line - 1] : 0;
+                                    az = line > 0 ? sensorValueForAll_Z[sensor][line - 1] : 0;
                                 }
 
                                 sensorValueForAll_X[sensor][line] = ax;
@@ -129,6 +135,12 @@ namespace Exportation
                                     ax = 0;
                                     ay = 0;
                                     az = 0;
+                                }
+                                else
+                                {
+                                    ax = line > 0 ? sensorValueForAll_X[sensor][line - 1] : 0;
+                                    ay = line > 0 ? sensorValueForAll_Y[sensor][line - 1] : 0;
+                                    az = line > 0 ? sensorValueForAll_Z[sensor][line - 1] : 0;
                                 }
 
                                 sensorValueForAll_X[sensor][line] = ax;

@@ -35,7 +35,14 @@ namespace Exportation
             inputStreamReader = new StreamReader(fileStreamIn);
 
             if (writeInBinary != null) {
-                var fileStreamOut = new FileStream(pOutFileName, FileMode.Create, FileAccess.Write);
+                FileStream fileStreamOut;
+                try {
+                    fileStreamOut = new FileStream(pOutFileName, FileMode.Create, FileAccess.Write);
+                } catch {
+                    // The caller gets no instance to dispose, so the input is closed here.
+                    fileStreamIn.Close();
+                    throw;
+                }
 
                 if (writeInBinary == true) {
                     outputBinaryWrite = new BinaryWriter(fileStreamOut);
@@ -53,7 +60,13 @@ namespace Exportation
             inputStreamReader = new StreamReader(fileStreamIn);
 
             if (writeInBinary != null) {
-                var fileStreamOut = new FileStream(pOutFileName, FileMode.Create, FileAccess.Write);
+                FileStream fileStreamOut;
+                try {
+                    fileStreamOut = new FileStream(pOutFileName, FileMode.Create, FileAccess.Write);
+                } catch {
+                    fileStreamIn.Close();
+                    throw;
+                }
 
 
                 if (writeInBinary == true) {

@@ -105,9 +105,9 @@ namespace Exportation
                     counter = org.inputBinaryReader.ReadUInt32();
                     if (accuracy)
                     {
-                        // The float has a 24-bit mantissa, so ticks above about 16.7 million lose
-                        // precision. A negative result gives an undefined conversion to uint.
-                        counterAux = (uint)(a * (float)counter + b);
+                        // Computed in double, so ticks above 16.7 million keep every unit. A
+                        // negative result gives an undefined conversion to uint.
+                        counterAux = (uint)(a * (double)counter + b);
                     }
                     else
                     {
@@ -176,7 +176,8 @@ namespace Exportation
                 uint counter = 0;
                 long counterOffset = 0;
                 // maxOffset counts records. Each record is 10 bytes (4 + 2 + 2 + 2), so this
-                // converts it into a byte distance from the end of the file.
+                // converts it into a byte distance from the end of the file. Once the start tick
+                // is found, it is reduced by the records this file skipped before it.
                 long totalOffsetPosition = maxOffset * 10;
                 // Starts at 1 to count the matching first record, which is written outside the
                 // counting branch.
@@ -194,6 +195,7 @@ namespace Exportation
                             {
                                 flag1 = true;
                             }                            
+                            totalOffsetPosition = ((long)maxOffset - counter) * 10;
                             ValueSensorX[i] = _FileData[i].inputBinaryReader.ReadInt16();
                             ValueSensorY[i] = _FileData[i].inputBinaryReader.ReadInt16();
                             ValueSensorZ[i] = _FileData[i].inputBinaryReader.ReadInt16();
@@ -227,9 +229,9 @@ namespace Exportation
 
                         numberOfLine++;
                     }
-                    // The other files stop once only maxOffset records remain. That equalises the
-                    // lengths: they dropped fewer leading records, so they are cut at the tail
-                    // instead.
+                    // The other files stop once maxOffset less their skipped records remain. That
+                    // equalises the lengths: they dropped fewer leading records, so they are cut at
+                    // the tail instead.
                     counterOffset = _FileData[i].inputBinaryReader.BaseStream.Position + totalOffsetPosition;
                     // The test is an exact equality, so the stop works only when the file length
                     // is a whole number of 10-byte records.
