@@ -120,6 +120,11 @@ namespace Tests
             Assert.Equal(new byte[] { 0x00, 0x44, 0, 0x31, 0x40, 0x00, 0x24, 0xB2, 0xFF }, bsl.RX_Data_Blocks[0]);
             Assert.Equal(new byte[] { 0x05, 0x44, 0, 0x40, 0x80, 0x5A, 0xFF }, bsl.RX_Data_Blocks[1]);
             Assert.Equal(new byte[] { 0xFE, 0xFF, 0, 0x00, 0x44 }, bsl.RX_Data_Blocks[2]);
+
+            // A malformed line or a missing file reaches the caller.
+            File.WriteAllLines(path, new[] { "@4400", "31 4G" });
+            Assert.Throws<FormatException>(() => bsl.Load_Code_File(path));
+            Assert.Throws<FileNotFoundException>(() => bsl.Load_Code_File(Files.Path("missing.txt")));
         }
     }
 }

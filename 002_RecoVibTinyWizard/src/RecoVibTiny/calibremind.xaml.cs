@@ -12,15 +12,25 @@ namespace RecoVibTiny
     public partial class CalibRemind : Window
     {
         public DateTime Reminder { get; private set; }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        static extern bool DeleteObject(IntPtr hObject);
+
         public CalibRemind()
         {
             InitializeComponent();
-            // transform icon into Bitmap
-            imageWarning.Source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                System.Drawing.SystemIcons.Warning.ToBitmap().GetHbitmap(),
-                IntPtr.Zero,
-                Int32Rect.Empty,
-                BitmapSizeOptions.FromEmptyOptions());
+            // transform icon into Bitmap; the source keeps its own copy, so the GDI bitmap and the
+            // Bitmap are released right after
+            using (var bitmap = System.Drawing.SystemIcons.Warning.ToBitmap())
+            {
+                IntPtr hBitmap = bitmap.GetHbitmap();
+                imageWarning.Source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
+                    hBitmap,
+                    IntPtr.Zero,
+                    Int32Rect.Empty,
+                    BitmapSizeOptions.FromEmptyOptions());
+                DeleteObject(hBitmap);
+            }
 
             // Starts one day in the past, the same value as "Remind me next time", so a window
             // closed without the Close button still leaves a date already reached.

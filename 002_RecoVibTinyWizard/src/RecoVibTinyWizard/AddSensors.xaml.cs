@@ -60,9 +60,9 @@ namespace RecoVibTinyWizard
 
             decimal val;
 
-            // decimal.TryParse rejects any non-numeric text, and decimal holds far more digits
-            // than int, so long serials still parse.
-            if (decimal.TryParse(textSerial.Text, out val))
+            // NumberStyles.None accepts digits only, so no sign, space or separator reaches the
+            // substrings below, and decimal holds far more digits than int, so long serials still parse.
+            if (decimal.TryParse(textSerial.Text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out val))
             {
                 // The length check above guarantees at least eight characters, so both two-digit
                 // substrings are in range.

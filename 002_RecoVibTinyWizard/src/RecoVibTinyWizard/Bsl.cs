@@ -121,9 +121,10 @@ namespace RecoVibTinyWizard
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-
+                // A missing or malformed file leaves the blocks unfilled: the caller must know.
+                throw;
             }
         }
     }
