@@ -24,9 +24,9 @@ namespace Exportation
         public static string ExportMerged(string originFilePath, string destinationFile, List<SetParam.GAIN_OFFSET> gOffsetP,
             List<string> serial, string ouputMetaData, List<double> qFileInit, BackgroundWorker worker) {
             var tick = 0U;
-            var ax = (Int16) 0;
-            var ay = (Int16) 0;
-            var az = (Int16) 0;
+            Int16 ax = 0;
+            Int16 ay = 0;
+            Int16 az = 0;
 
             var progress_rateTmp = 0.0;
             float XaxisValueTmp = 0;
@@ -160,9 +160,9 @@ namespace Exportation
         /// </summary>
         public static string Export(string originFilePath, string destinationFile, HIDCom hidDevice, BackgroundWorker worker) {
             var tick = 0U;
-            var ax = (Int16)0;
-            var ay = (Int16)0;
-            var az = (Int16)0;
+            Int16 ax = 0;
+            Int16 ay = 0;
+            Int16 az = 0;
 
             var progress_rateTmp = 0.0;
             float XaxisValueTmp = 0;

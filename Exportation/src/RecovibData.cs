@@ -31,7 +31,7 @@ namespace Exportation
         /// dates near 0001-01-01.
         /// </summary>
         public DateTime ticksToDateTime() {
-            return new DateTime((long)ticks);
+            return new DateTime(ticks);
         }
     }
 }

@@ -380,21 +380,21 @@ namespace Exportation
 
                             // The written tick is a fresh sequence number starting at 0, not the
                             // sensor tick. That makes it contiguous after alignment.
-                            _Binary.Write((uint)valueTicks);
-                            _Binary.Write((byte)flag);
-                            _Binary.Write((short)ValueSensorX[i]);
-                            _Binary.Write((short)ValueSensorY[i]);
-                            _Binary.Write((short)ValueSensorZ[i]);
+                            _Binary.Write(valueTicks);
+                            _Binary.Write(flag);
+                            _Binary.Write(ValueSensorX[i]);
+                            _Binary.Write(ValueSensorY[i]);
+                            _Binary.Write(ValueSensorZ[i]);
                         }                        
                         else
                         {
                             flag = 1;
 
-                            _Binary.Write((uint)valueTicks);
-                            _Binary.Write((byte)flag);
-                            _Binary.Write((short)nullValue);
-                            _Binary.Write((short)nullValue);
-                            _Binary.Write((short)nullValue);
+                            _Binary.Write(valueTicks);
+                            _Binary.Write(flag);
+                            _Binary.Write(nullValue);
+                            _Binary.Write(nullValue);
+                            _Binary.Write(nullValue);
                         }
                         valueTicks++;
                     }
@@ -410,19 +410,19 @@ namespace Exportation
 
                             // Only the first sensor's block carries the tick. ExportMerged in both
                             // exporters reads the record in this same layout.
-                            _Binary.Write((byte)flag);
-                            _Binary.Write((short)ValueSensorX[i]);
-                            _Binary.Write((short)ValueSensorY[i]);
-                            _Binary.Write((short)ValueSensorZ[i]);
+                            _Binary.Write(flag);
+                            _Binary.Write(ValueSensorX[i]);
+                            _Binary.Write(ValueSensorY[i]);
+                            _Binary.Write(ValueSensorZ[i]);
                         }                        
                         else
                         {
                             flag = 1;
 
-                            _Binary.Write((byte)flag);
-                            _Binary.Write((short)nullValue);
-                            _Binary.Write((short)nullValue);
-                            _Binary.Write((short)nullValue);
+                            _Binary.Write(flag);
+                            _Binary.Write(nullValue);
+                            _Binary.Write(nullValue);
+                            _Binary.Write(nullValue);
                         }
                     }
                 }

@@ -94,7 +94,7 @@ namespace RecoVibTinyWizard
                                 // zero third byte, followed by the data bytes.
                                 RX_Data_Blocks[command_idx].Add((byte)(addr & 0x000000FF));
                                 RX_Data_Blocks[command_idx].Add((byte)((addr & 0x0000FF00) >> 8));
-                                RX_Data_Blocks[command_idx].Add((byte)(0));
+                                RX_Data_Blocks[command_idx].Add(0);
                                 string tmp3 = line.Replace(" ", "");
                                 UInt16 j = 0;
                                 for (i = 0; i < tmp3.Length; i += 2)

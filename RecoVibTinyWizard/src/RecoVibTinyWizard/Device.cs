@@ -216,7 +216,7 @@ namespace RecoVibTinyWizard
 
             // The raw reading is 16-bit little-endian from offsets 6 and 7. It is held in a short,
             // so values above 32767 turn negative and clamp to 0.
-            short tmp = (short)inHidReport[6];
+            short tmp = inHidReport[6];
             tmp += (short)((inHidReport[7] << 8) & 0xFF00);
             float Battery_Level = 1;
             if (_chargeState == true)
@@ -232,7 +232,7 @@ namespace RecoVibTinyWizard
             }
             _batLevel = Battery_Level;
             // The checksum is 16-bit little-endian from offsets 8 and 9.
-            _checksum = (ushort)(inHidReport[8]);
+            _checksum = inHidReport[8];
             _checksum += (ushort)((inHidReport[9] << 8) & 0xFF00);
         }
 
@@ -548,7 +548,7 @@ namespace RecoVibTinyWizard
         {
             int count = 0;
             pgBar.Value = 0;
-            pgBar.Maximum = (double)Commands.Length;
+            pgBar.Maximum = Commands.Length;
             foreach (List<byte> Cmd in Commands)
             {
                 SetHidMsg((byte)Bsl.CMD.RX_DATA_BLOCK_FAST, Cmd);
