@@ -237,8 +237,6 @@ namespace Exportation
         /// </summary>
         static private float[][] butterWorthHP(float[][] an, int numberSensor, List<int> g, int lenght, uint numberOfLine)
         {
-            uint valueTicks = 0;
-
             float a1 = 0.99693674f;
             float b0 = 0.99846834f;
             float b1 = -0.99846834f;
@@ -258,7 +256,6 @@ namespace Exportation
                     filteredSignal[j][i] = aux;
                     xMinus = aux;
                 }
-                valueTicks++;
             }
 
             for (int j = 0; j < numberSensor; j++)

@@ -78,9 +78,6 @@ namespace Exportation
             } else {
                 outputFilePath = pOutFileName;
             }
-            deviceData = new HID.DEVICE_DATA();
-            // The assignment replaces the instance created on the previous line, so deviceData
-            // ends up holding what the caller passed.
             deviceData = pDeviceData;
         }
 

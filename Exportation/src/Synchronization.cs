@@ -78,9 +78,6 @@ namespace Exportation
             int progressPercentage = 0, oldProgressPercentage = 0;
             uint numberOfLine = 0;
 
-            numberOfLine = 0;
-            string output = string.Empty;
-
             DEVICE_DATA metaData;
             // Calibration metadata for the 2g range is used only when sensitivity is 2; every
             // other value selects the 6g data.

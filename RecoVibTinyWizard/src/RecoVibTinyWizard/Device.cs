@@ -258,9 +258,7 @@ namespace RecoVibTinyWizard
             }
             else if (recvType == 0x03)       // Float 
             {
-                float result = 0.0f;
-              
-                result = BitConverter.ToSingle(newset, 0);
+                float result = BitConverter.ToSingle(newset, 0);
                 return result;
             }
             else if (recvType == 0x02)      // Date Time Type
@@ -297,8 +295,7 @@ namespace RecoVibTinyWizard
             }
             else if (recvType == 0x06)      //UInt16 Type
             {
-                ushort result = 0;
-                result = BitConverter.ToUInt16(newset, 0);
+                ushort result = BitConverter.ToUInt16(newset, 0);
                 return result;
             }
             else if (recvType == 0x04)      // INT8 Type
