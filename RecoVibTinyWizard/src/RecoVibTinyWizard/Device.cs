@@ -249,19 +249,19 @@ namespace RecoVibTinyWizard
             byte[] newset = new byte[rcvd.Length - 3];
             Array.Copy(rcvd, 5, newset, 0, rcvd.Length - 5);
 
-            if (recvType == 0x01)           // SN8 Type
+            if (recvType == (byte)Msg.ParamType.SN8)
             {
                 // Only the first eight characters are kept; the rest of the payload is ignored.
                 string str = System.Text.Encoding.UTF8.GetString(newset).Substring(0, 8);
                 return str;
 
             }
-            else if (recvType == 0x03)       // Float 
+            else if (recvType == (byte)Msg.ParamType.FLOAT32)
             {
                 float result = BitConverter.ToSingle(newset, 0);
                 return result;
             }
-            else if (recvType == 0x02)      // Date Time Type
+            else if (recvType == (byte)Msg.ParamType.DT)
             {
                 byte[] arraybyte = new byte[2];
 
@@ -293,12 +293,12 @@ namespace RecoVibTinyWizard
                 return date;
 
             }
-            else if (recvType == 0x06)      //UInt16 Type
+            else if (recvType == (byte)Msg.ParamType.UINT16)
             {
                 ushort result = BitConverter.ToUInt16(newset, 0);
                 return result;
             }
-            else if (recvType == 0x04)      // INT8 Type
+            else if (recvType == (byte)Msg.ParamType.INT8)
             {
                 return newset[0];
             }
