@@ -38,7 +38,7 @@ namespace Exportation
 
             // Each pass of the outer loop consumes one record per sensor, so a file truncated
             // mid-group throws EndOfStreamException and returns its message.
-            int numbofmot = serial.Count();
+            int numberOfDevices = serial.Count();
 
             string ret = string.Empty;
             try {
@@ -51,13 +51,13 @@ namespace Exportation
                         // Cancellation is checked only between groups, so the output always ends
                         // on a whole group.
                         if (worker.CancellationPending) break;
-                        for (int i = 0; i < numbofmot; i++) {
+                        for (int i = 0; i < numberOfDevices; i++) {
                             // Only the first sensor's record carries the tick. The output
                             // therefore has one UInt32 tick followed by three Int16 per sensor,
                             // which matches the layout text written below.
                             if (i == 0) {
                                 tick = fileData.inputBinaryReader.ReadUInt32();
-                                byte cptz = fileData.inputBinaryReader.ReadByte();
+                                byte flag = fileData.inputBinaryReader.ReadByte();
                                 ax = fileData.inputBinaryReader.ReadInt16();
                                 ay = fileData.inputBinaryReader.ReadInt16();
                                 az = fileData.inputBinaryReader.ReadInt16();
@@ -65,11 +65,11 @@ namespace Exportation
                                 // A flag of 1 forces the axes to zero. Any other non-zero value
                                 // keeps the previous sensor's scaled values, because the Tmp
                                 // variables are not reset.
-                                if (cptz == 0) {
+                                if (flag == 0) {
                                     XaxisValueTmp = (ax + gOffsetP[i].ax_offset)*gOffsetP[i].ax_gain;
                                     YaxisValueTmp = (ay + gOffsetP[i].ay_offset)*gOffsetP[i].ay_gain;
                                     ZaxisValueTmp = (az + gOffsetP[i].az_offset)*gOffsetP[i].az_gain;
-                                } else if (cptz == 1) {
+                                } else if (flag == 1) {
                                     XaxisValueTmp = 0;
                                     YaxisValueTmp = 0;
                                     ZaxisValueTmp = 0;
@@ -86,16 +86,16 @@ namespace Exportation
                                 fileData.outputBinaryWrite.Write(ay);
                                 fileData.outputBinaryWrite.Write(az);
                             } else {
-                                byte cptz = fileData.inputBinaryReader.ReadByte();
+                                byte flag = fileData.inputBinaryReader.ReadByte();
                                 ax = fileData.inputBinaryReader.ReadInt16();
                                 ay = fileData.inputBinaryReader.ReadInt16();
                                 az = fileData.inputBinaryReader.ReadInt16();
 
-                                if (cptz == 0) {
+                                if (flag == 0) {
                                     XaxisValueTmp = (ax + gOffsetP[i].ax_offset) * gOffsetP[i].ax_gain;
                                     YaxisValueTmp = (ay + gOffsetP[i].ay_offset) * gOffsetP[i].ay_gain;
                                     ZaxisValueTmp = (az + gOffsetP[i].az_offset) * gOffsetP[i].az_gain;
-                                } else if (cptz == 1) {
+                                } else if (flag == 1) {
                                     XaxisValueTmp = 0;
                                     YaxisValueTmp = 0;
                                     ZaxisValueTmp = 0;
@@ -133,7 +133,7 @@ namespace Exportation
                 ouputMetaDataStreamWriter.Write("File structure: \r\n\t");
                 ouputMetaDataStreamWriter.Write("- Uint32     tick \r\n\t");
 
-                for (int i = 0; i < numbofmot; i++) {
+                for (int i = 0; i < numberOfDevices; i++) {
                     // Only the scales 512, 128 and 16 have a label. Any other scale reuses the
                     // label of the previous sensor, or an empty label for the first sensor.
                     if (qFileInit[i] == 512d) qVal = "Q6.9";

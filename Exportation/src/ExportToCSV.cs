@@ -29,7 +29,7 @@ namespace Exportation
             float aZ = 0;
             int percentInt = 0;
             int oldPercentInt = 0;
-            byte direction = 0;
+            byte flag = 0;
 
             string message = string.Empty;
             int numberOfDevices = serial.Count();
@@ -72,20 +72,20 @@ namespace Exportation
                             {
                                 // Read data directly from buffer, 4 bytes + 1 byte + 6 bytes = 11 bytes
                                 numeroTicks = fData.inputBinaryReader.ReadUInt32();
-                                direction = fData.inputBinaryReader.ReadByte();
+                                flag = fData.inputBinaryReader.ReadByte();
                                 ax = fData.inputBinaryReader.ReadInt16();
                                 ay = fData.inputBinaryReader.ReadInt16();
                                 az = fData.inputBinaryReader.ReadInt16();
 
-                                // Any direction other than 0 or 1 reuses the last computed values,
+                                // Any flag other than 0 or 1 reuses the last computed values,
                                 // including another device's values from the same frame.
-                                if (direction == 0)
+                                if (flag == 0)
                                 {
                                     aX = (ax + gOffsetP[i].ax_offset) * gOffsetP[i].ax_gain;
                                     aY = (ay + gOffsetP[i].ay_offset) * gOffsetP[i].ay_gain;
                                     aZ = (az + gOffsetP[i].az_offset) * gOffsetP[i].az_gain;
                                 }
-                                else if (direction == 1)
+                                else if (flag == 1)
                                 {
                                     aX = 0;
                                     aY = 0;
@@ -111,18 +111,18 @@ namespace Exportation
                             }
                             else
                             {
-                                direction = fData.inputBinaryReader.ReadByte();
+                                flag = fData.inputBinaryReader.ReadByte();
                                 ax = fData.inputBinaryReader.ReadInt16();
                                 ay = fData.inputBinaryReader.ReadInt16();
                                 az = fData.inputBinaryReader.ReadInt16();
 
-                                if (direction == 0)
+                                if (flag == 0)
                                 {
                                     aX = (ax + gOffsetP[i].ax_offset) * gOffsetP[i].ax_gain;
                                     aY = (ay + gOffsetP[i].ay_offset) * gOffsetP[i].ay_gain;
                                     aZ = (az + gOffsetP[i].az_offset) * gOffsetP[i].az_gain;
                                 }
-                                else if (direction == 1)
+                                else if (flag == 1)
                                 {
                                     aX = 0;
                                     aY = 0;

@@ -109,20 +109,20 @@ namespace Exportation
                             for (int i = 0; i < numberOfDevices; i++)
                             {
                                 // Only the first device's block starts with the 4-byte tick count;
-                                // later devices start straight at the direction byte.
+                                // later devices start straight at the flag byte.
                                 if (i == 0)
                                 {
                                     // Read data directly from buffer, 4 bytes + 1 byte + 6 bytes = 11 bytes
                                     numeroTicks = fData.inputBinaryReader.ReadUInt32();
-                                    byte direction = fData.inputBinaryReader.ReadByte();
+                                    byte flag = fData.inputBinaryReader.ReadByte();
                                     ax = fData.inputBinaryReader.ReadInt16();
                                     ay = fData.inputBinaryReader.ReadInt16();
                                     az = fData.inputBinaryReader.ReadInt16();
 
-                                    // Direction 0 gives calibrated values, for example (100 + -20)
-                                    // * 0.5 = 40. Direction 1 gives zeros. Any other value keeps
+                                    // Flag 0 gives calibrated values, for example (100 + -20)
+                                    // * 0.5 = 40. Flag 1 gives zeros. Any other value keeps
                                     // the device's previous sample's values, zeros in the first frame.
-                                    if (direction == 0)
+                                    if (flag == 0)
                                     {
                                         // The offset is added before the gain is applied, so the
                                         // offset is in raw counts.
@@ -130,7 +130,7 @@ namespace Exportation
                                         aY = (ay + gOffsetP[i].ay_offset) * gOffsetP[i].ay_gain;
                                         aZ = (az + gOffsetP[i].az_offset) * gOffsetP[i].az_gain;
                                     }
-                                    else if (direction == 1)
+                                    else if (flag == 1)
                                     {
                                         aX = 0;
                                         aY = 0;
@@ -150,18 +150,18 @@ namespace Exportation
                                 }
                                 else
                                 {
-                                    byte direction2 = fData.inputBinaryReader.ReadByte();
+                                    byte flag = fData.inputBinaryReader.ReadByte();
                                     ax = fData.inputBinaryReader.ReadInt16();
                                     ay = fData.inputBinaryReader.ReadInt16();
                                     az = fData.inputBinaryReader.ReadInt16();
 
-                                    if (direction2 == 0)
+                                    if (flag == 0)
                                     {
                                         aX = (ax + gOffsetP[i].ax_offset) * gOffsetP[i].ax_gain;
                                         aY = (ay + gOffsetP[i].ay_offset) * gOffsetP[i].ay_gain;
                                         aZ = (az + gOffsetP[i].az_offset) * gOffsetP[i].az_gain;
                                     }
-                                    else if (direction2 == 1)
+                                    else if (flag == 1)
                                     {
                                         aX = 0;
                                         aY = 0;
@@ -306,7 +306,7 @@ namespace Exportation
                             ay = fData.inputBinaryReader.ReadInt16();
                             az = fData.inputBinaryReader.ReadInt16();
 
-                            // Single-device frames have no direction byte, so every sample is
+                            // Single-device frames have no flag byte, so every sample is
                             // calibrated.
                             aX = (ax + fData.deviceData.ax_offset) * fData.deviceData.ax_gain;
                             aY = (ay + fData.deviceData.ay_offset) * fData.deviceData.ay_gain;

@@ -32,7 +32,7 @@ namespace Exportation
 
             string message = string.Empty;
 
-            byte direction = 0;
+            byte flag = 0;
             int numberOfDevices = serial.Count();
 
             try
@@ -78,20 +78,20 @@ namespace Exportation
                             {
                                 // Read data directly from buffer, 4 bytes + 1 byte + 6 bytes = 11 bytes
                                 numeroTicks = fData.inputBinaryReader.ReadUInt32();
-                                direction = fData.inputBinaryReader.ReadByte();
+                                flag = fData.inputBinaryReader.ReadByte();
                                 ax = fData.inputBinaryReader.ReadInt16();
                                 ay = fData.inputBinaryReader.ReadInt16();
                                 az = fData.inputBinaryReader.ReadInt16();
 
-                                // Any direction other than 0 or 1 repeats the previous device's
+                                // Any flag other than 0 or 1 repeats the previous device's
                                 // values, because aX, aY and aZ are shared across the loop.
-                                if (direction == 0)
+                                if (flag == 0)
                                 {
                                     aX = (ax + gOffsetP[i].ax_offset) * gOffsetP[i].ax_gain;
                                     aY = (ay + gOffsetP[i].ay_offset) * gOffsetP[i].ay_gain;
                                     aZ = (az + gOffsetP[i].az_offset) * gOffsetP[i].az_gain;
                                 }
-                                else if (direction == 1)
+                                else if (flag == 1)
                                 {
                                     aX = 0;
                                     aY = 0;
@@ -115,18 +115,18 @@ namespace Exportation
                             }
                             else
                             {
-                                direction = fData.inputBinaryReader.ReadByte();
+                                flag = fData.inputBinaryReader.ReadByte();
                                 ax = fData.inputBinaryReader.ReadInt16();
                                 ay = fData.inputBinaryReader.ReadInt16();
                                 az = fData.inputBinaryReader.ReadInt16();
 
-                                if (direction == 0)
+                                if (flag == 0)
                                 {
                                     aX = (ax + gOffsetP[i].ax_offset) * gOffsetP[i].ax_gain;
                                     aY = (ay + gOffsetP[i].ay_offset) * gOffsetP[i].ay_gain;
                                     aZ = (az + gOffsetP[i].az_offset) * gOffsetP[i].az_gain;
                                 }
-                                else if (direction == 1)
+                                else if (flag == 1)
                                 {
                                     aX = 0;
                                     aY = 0;

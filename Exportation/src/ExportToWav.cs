@@ -29,9 +29,9 @@ namespace Exportation
 
             byte flag;
 
-            string destinationFileX_AVI = "";
-            string destinationFileY_AVI = "";
-            string destinationFileZ_AVI = "";
+            string destinationFileX_Wav = "";
+            string destinationFileY_Wav = "";
+            string destinationFileZ_Wav = "";
 
             // One row per sensor, each numberOfLine samples long. Rows are never shrunk, so
             // samples past the last record read stay zero.
@@ -187,26 +187,26 @@ namespace Exportation
                             // The file name is destinationFile plus the axis and the sensor's
                             // serial number. The serial list must be in the same order as gOffsetP
                             // and the merged sensor blocks.
-                            destinationFileX_AVI = destinationFile + "_X_" + serial[sensor] + ".wav";
-                            destinationFileY_AVI = destinationFile + "_Y_" + serial[sensor] + ".wav";
-                            destinationFileZ_AVI = destinationFile + "_Z_" + serial[sensor] + ".wav";
+                            destinationFileX_Wav = destinationFile + "_X_" + serial[sensor] + ".wav";
+                            destinationFileY_Wav = destinationFile + "_Y_" + serial[sensor] + ".wav";
+                            destinationFileZ_Wav = destinationFile + "_Z_" + serial[sensor] + ".wav";
 
-                            using (WaveFileWriter writeWavToLeft = new WaveFileWriter(destinationFileX_AVI, wavFormat))
+                            using (WaveFileWriter writeWavX = new WaveFileWriter(destinationFileX_Wav, wavFormat))
                             {
-                                writeWavToLeft.WriteSamples(sensorValueForAll_X_filtred[sensor], 0, sensorValueForAll_X_filtred[sensor].Length);
-                                writeWavToLeft.Close();
+                                writeWavX.WriteSamples(sensorValueForAll_X_filtred[sensor], 0, sensorValueForAll_X_filtred[sensor].Length);
+                                writeWavX.Close();
                             }
 
-                            using (WaveFileWriter writeWavToRight = new WaveFileWriter(destinationFileY_AVI, wavFormat))
+                            using (WaveFileWriter writeWavY = new WaveFileWriter(destinationFileY_Wav, wavFormat))
                             {
-                                writeWavToRight.WriteSamples(sensorValueForAll_Y_filtred[sensor], 0, sensorValueForAll_Y_filtred[sensor].Length);
-                                writeWavToRight.Close();
+                                writeWavY.WriteSamples(sensorValueForAll_Y_filtred[sensor], 0, sensorValueForAll_Y_filtred[sensor].Length);
+                                writeWavY.Close();
                             }
 
-                            using (WaveFileWriter writeWavToRight = new WaveFileWriter(destinationFileZ_AVI, wavFormat))
+                            using (WaveFileWriter writeWavZ = new WaveFileWriter(destinationFileZ_Wav, wavFormat))
                             {
-                                writeWavToRight.WriteSamples(sensorValueForAll_Z_filtred[sensor], 0, sensorValueForAll_Z_filtred[sensor].Length);
-                                writeWavToRight.Close();
+                                writeWavZ.WriteSamples(sensorValueForAll_Z_filtred[sensor], 0, sensorValueForAll_Z_filtred[sensor].Length);
+                                writeWavZ.Close();
                             }
                         }
                         #endregion

@@ -95,13 +95,13 @@ namespace RecoVibTinyWizard
                                 RX_Data_Blocks[command_idx].Add((byte)(addr & 0x000000FF));
                                 RX_Data_Blocks[command_idx].Add((byte)((addr & 0x0000FF00) >> 8));
                                 RX_Data_Blocks[command_idx].Add(0);
-                                string tmp3 = line.Replace(" ", "");
+                                string hexData = line.Replace(" ", "");
                                 UInt16 j = 0;
-                                for (i = 0; i < tmp3.Length; i += 2)
+                                for (i = 0; i < hexData.Length; i += 2)
                                 {
                                     // A data line must hold at most 16 bytes, the size of
                                     // Tmp_Buff.
-                                    Tmp_Buff[j] = byte.Parse(tmp3.Substring(i, 2), System.Globalization.NumberStyles.HexNumber);
+                                    Tmp_Buff[j] = byte.Parse(hexData.Substring(i, 2), System.Globalization.NumberStyles.HexNumber);
                                     RX_Data_Blocks[command_idx].Add(Tmp_Buff[j]);
                                     j += 1;
                                 }

@@ -246,44 +246,44 @@ namespace RecoVibTinyWizard
         {
             byte recvType;
             recvType = rcvd[4];
-            byte[] newset = new byte[rcvd.Length - 3];
-            Array.Copy(rcvd, 5, newset, 0, rcvd.Length - 5);
+            byte[] valueBytes = new byte[rcvd.Length - 3];
+            Array.Copy(rcvd, 5, valueBytes, 0, rcvd.Length - 5);
 
             if (recvType == (byte)Msg.ParamType.SN8)
             {
-                // Only the first eight characters are kept; the rest of the payload is ignored.
-                string str = System.Text.Encoding.UTF8.GetString(newset).Substring(0, 8);
+                // Only the first eight characters are kept; the rest of the value is ignored.
+                string str = System.Text.Encoding.UTF8.GetString(valueBytes).Substring(0, 8);
                 return str;
 
             }
             else if (recvType == (byte)Msg.ParamType.FLOAT32)
             {
-                float result = BitConverter.ToSingle(newset, 0);
+                float result = BitConverter.ToSingle(valueBytes, 0);
                 return result;
             }
             else if (recvType == (byte)Msg.ParamType.DT)
             {
                 byte[] arraybyte = new byte[2];
 
-                arraybyte[0] = newset[0]; arraybyte[1] = newset[1];
+                arraybyte[0] = valueBytes[0]; arraybyte[1] = valueBytes[1];
                 Int32 year32 = BitConverter.ToInt16(arraybyte, 0);
                 Array.Clear(arraybyte, 0, arraybyte.Length);
-                arraybyte[0] = newset[2]; arraybyte[1] = newset[3];
+                arraybyte[0] = valueBytes[2]; arraybyte[1] = valueBytes[3];
                 Int32 month32 = BitConverter.ToInt16(arraybyte, 0);
                 Array.Clear(arraybyte, 0, arraybyte.Length);
-                arraybyte[0] = newset[4]; arraybyte[1] = newset[5];
+                arraybyte[0] = valueBytes[4]; arraybyte[1] = valueBytes[5];
                 Int32 day32 = BitConverter.ToInt16(arraybyte, 0);
                 Array.Clear(arraybyte, 0, arraybyte.Length);
-                arraybyte[0] = newset[6]; arraybyte[1] = newset[7];
+                arraybyte[0] = valueBytes[6]; arraybyte[1] = valueBytes[7];
                 Int32 hour32 = BitConverter.ToInt16(arraybyte, 0);
                 Array.Clear(arraybyte, 0, arraybyte.Length);
-                arraybyte[0] = newset[8]; arraybyte[1] = newset[9];
+                arraybyte[0] = valueBytes[8]; arraybyte[1] = valueBytes[9];
                 Int32 minute32 = BitConverter.ToInt16(arraybyte, 0);
                 Array.Clear(arraybyte, 0, arraybyte.Length);
-                arraybyte[0] = newset[10]; arraybyte[1] = newset[11];
+                arraybyte[0] = valueBytes[10]; arraybyte[1] = valueBytes[11];
                 Int32 second32 = BitConverter.ToInt16(arraybyte, 0);
                 Array.Clear(arraybyte, 0, arraybyte.Length);
-                arraybyte[0] = newset[12]; arraybyte[1] = newset[13];
+                arraybyte[0] = valueBytes[12]; arraybyte[1] = valueBytes[13];
                 Int32 milliS32 = BitConverter.ToInt16(arraybyte, 0);
                 Array.Clear(arraybyte, 0, arraybyte.Length);
 
@@ -295,12 +295,12 @@ namespace RecoVibTinyWizard
             }
             else if (recvType == (byte)Msg.ParamType.UINT16)
             {
-                ushort result = BitConverter.ToUInt16(newset, 0);
+                ushort result = BitConverter.ToUInt16(valueBytes, 0);
                 return result;
             }
             else if (recvType == (byte)Msg.ParamType.INT8)
             {
-                return newset[0];
+                return valueBytes[0];
             }
             return null;
         }
