@@ -37,8 +37,8 @@ namespace Exportation
 
             try
             {
-                // The false flag here and in other calls appears to choose between text and binary
-                // output. A cancelled export leaves a partial file with the rows already written.
+                // False makes FileData open a text writer. A cancelled export leaves a partial file
+                // with the rows already written.
                 using (FileData fData = new FileData(originFilePath, destinationFile, false))
                 {
                     // Write header
