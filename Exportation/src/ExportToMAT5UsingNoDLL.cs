@@ -40,7 +40,7 @@ namespace Exportation
                 using (FileData fData = new FileData(originFilePath, destinationFile, deviceData, true))
                 {
                     // MAT 5.0 header, just to complete the full 128 bytes
-                    byte[] matLabHeader = CreateMathLab5Header();
+                    byte[] matLabHeader = CreateMatlab5Header();
                     fData.outputBinaryWrite.Write(matLabHeader);
 
                     // Loop through every lines of the binary file
@@ -95,7 +95,7 @@ namespace Exportation
         /// Creer le header pour le format mat file
         /// </summary>
         /// <returns>le tableau avec le header</returns>
-        private static byte[] CreateMathLab5Header()
+        private static byte[] CreateMatlab5Header()
         {
             // The RFC1123 date is part of the descriptive text, so the output differs between runs
             // even for the same input.
